@@ -31,8 +31,8 @@ namespace Server.ObraTra.InvoiceManagers
     {
         #region [ properties ]
 
-        private const string HOSTAUTH = "https://auth.fatturazioneelettronica.aruba.it";
-        private const string HOST = "https://ws.fatturazioneelettronica.aruba.it";
+        private static string HOSTAUTH => Environment.GetEnvironmentVariable("ARUBA_HOSTAUTH") ?? "https://auth.fatturazioneelettronica.aruba.it";
+        private static string HOST => Environment.GetEnvironmentVariable("ARUBA_HOST") ?? "https://ws.fatturazioneelettronica.aruba.it";
         private static readonly object _syncRoot = new object();
         private static Aruba _instance = null;
         private string _username;
@@ -240,7 +240,7 @@ namespace Server.ObraTra.InvoiceManagers
 
                 dynamic credentials = new JObject();
                 // The XML travels base64-encoded inside the JSON body.
-                credentials.dataFile = Convert.ToBase64String(Encoding.ASCII.GetBytes(xmlContent));
+                credentials.dataFile = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlContent));
                 credentials.credential = "";
                 credentials.domain = "";
                 credentials.senderPIVA = "";

@@ -1,0 +1,9 @@
+namespace Server.ObraTra
+{
+    /// <summary>
+    /// An invoice manager of the server.
+    /// </summary>
+    public interface IInvoiceManager
+    {
+    }
+}
