@@ -22,11 +22,31 @@ namespace Database
     {
         public const string InvariantName = "Microsoft.Data.Sqlite";
 
+        private readonly SqliteConnectionFactory _connectionFactory;
+
         public SqliteConfiguration(string path)
         {
+            _connectionFactory = new SqliteConnectionFactory(path);
             SetProviderFactory(InvariantName, SqliteFactory.Instance);
             SetProviderServices(InvariantName, new SqliteProviderServices());
-            SetDefaultConnectionFactory(new SqliteConnectionFactory(path));
+            SetDefaultConnectionFactory(_connectionFactory);
+        }
+
+        /// <summary>
+        /// Runs SQL on the file, such as the schema or INSERTs with their values as $0, $1 ...
+        /// </summary>
+        public void Execute(string sql, params object[] values)
+        {
+            using (DbConnection connection = _connectionFactory.CreateConnection(null))
+            using (SqliteCommand command = new SqliteCommand(sql, (SqliteConnection)connection))
+            {
+                connection.Open();
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("$" + i, values[i]);
+                }
+                command.ExecuteNonQuery();
+            }
         }
     }
 
