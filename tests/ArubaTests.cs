@@ -32,6 +32,10 @@ namespace Tests
         public void Dispose()
         {
             _server.Dispose();
+            if (Directory.Exists(_server.Folder))
+            {
+                Directory.Delete(_server.Folder, true);
+            }
         }
 
         [Fact]
@@ -53,6 +57,7 @@ namespace Tests
             Assert.NotEqual(accessToken, _aruba.AuthToken.AccessToken);
             Assert.Equal(1, _server.SignIns);
 
+            // The token of this refresh expires at once, so the next refresh signs in again.
             _server.TokenLifetime = TimeSpan.Zero;
             _aruba.RefreshToken();
             Assert.True(_aruba.RefreshToken());

@@ -51,6 +51,13 @@ namespace Tests
         }
 
         [Fact]
+        public void Instance_IsSharedByEachManager()
+        {
+            Assert.Same(Aruba.Instance(), Aruba.Instance());
+            Assert.Same(FattureInCloud.Instance(), FattureInCloud.Instance());
+        }
+
+        [Fact]
         public void BlankInvoice_WrittenWithWriteXml_LoadsFromXml()
         {
             string path = Path.GetTempFileName();
@@ -60,6 +67,7 @@ namespace Tests
             }
 
             FatturaOrdinaria loaded = Aruba.LoadFromXml(path);
+            File.Delete(path);
 
             Assert.Equal("FPA12", loaded.FatturaElettronicaHeader.DatiTrasmissione.FormatoTrasmissione);
             Assert.Equal("01234567890", loaded.FatturaElettronicaHeader.DatiTrasmissione.IdTrasmittente.IdCodice);

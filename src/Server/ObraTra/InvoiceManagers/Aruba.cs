@@ -142,7 +142,7 @@ namespace Server.ObraTra.InvoiceManagers
 
                 // An expired token triggers a full sign-in with the stored credentials rather than
                 // a refresh. This relies on an earlier Authenticate call having stored them.
-                if (DateTime.Now >= AuthToken.Expires)
+                if (DateTime.Now >= AuthToken.Expires.ToLocalTime())
                 {
                     return Authenticate(_username, _password);
                 }
