@@ -2,9 +2,6 @@
 // members that the invoice managers use, read from and written to FatturaPA 1.2 XML. Properties
 // stand in the schema's order; every child object and list is made by its constructor.
 using FatturaElettronica.Common;
-using FatturaElettronica.Ordinaria.FatturaElettronicaBody.DatiBeniServizi;
-using FatturaElettronica.Ordinaria.FatturaElettronicaBody.DatiGenerali;
-using FatturaElettronica.Ordinaria.FatturaElettronicaHeader;
 using System.Globalization;
 using System.Reflection;
 using System.Xml;
