@@ -10,13 +10,8 @@ using Xunit;
 
 namespace Tests
 {
-    public class InvoiceTests
+    public class InvoiceTests : IClassFixture<TestDatabase>
     {
-        public InvoiceTests()
-        {
-            TestDatabase.Open();
-        }
-
         /// <summary>
         /// A blank public administration invoice with one line.
         /// </summary>

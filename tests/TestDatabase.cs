@@ -4,11 +4,12 @@ using System.Data.Entity;
 namespace Tests
 {
     /// <summary>
-    /// A database file made from Schema.sql, reached by DatabaseEntities through the stand-in.
+    /// A database file made from Schema.sql, reached by DatabaseEntities through the stand-in; made
+    /// once, for the tests that read it.
     /// </summary>
-    public static class TestDatabase
+    public class TestDatabase
     {
-        static TestDatabase()
+        public TestDatabase()
         {
             File.Delete("tests.db");
             SqliteConfiguration database = new SqliteConfiguration(Path.GetFullPath("tests.db"));
@@ -22,13 +23,6 @@ namespace Tests
             database.Execute(lines, 10, 1, "Caffè", "C1", 1, "PZ", 0.22, 1.22, 1, "~T~|2026-01-05|002-190301H000444-000442|7-0");
             database.Execute(lines, 10, 1, "Acqua", "C1", 2, "PZ", 0.10, 2.20, 2, DBNull.Value);
             database.Execute(lines, 11, 1, "Pane", "C1", 1, "PZ", 0.10, 5.50, 5, DBNull.Value);
-        }
-
-        /// <summary>
-        /// Makes sure that the database is ready.
-        /// </summary>
-        public static void Open()
-        {
         }
     }
 }
