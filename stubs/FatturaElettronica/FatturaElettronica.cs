@@ -59,13 +59,7 @@ namespace FatturaElettronica.Common
                 {
                     if (itemType != null)
                     {
-                        System.Collections.IList list = (System.Collections.IList)(property.GetValue(this) ?? Activator.CreateInstance(type));
-                        list.Add(parse(child, itemType));
-                        property.SetValue(this, list);
-                    }
-                    else if (typeof(BaseClass).IsAssignableFrom(type))
-                    {
-                        ((BaseClass)property.GetValue(this)).FromXml(child);
+                        ((System.Collections.IList)property.GetValue(this)).Add(parse(child, itemType));
                     }
                     else
                     {
