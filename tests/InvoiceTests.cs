@@ -148,16 +148,18 @@ namespace Tests
         [Fact]
         public void CreateInvoice_ExportCustomer_GivesN32AtZeroRate()
         {
-            DocumentsModel document = makeDocument(12.20, makeLine(DocumentLineType.Prodotto, 12.20));
+            // The lines of a ticket's source document (Pane, 5.50 at 10%) are exported too.
+            DocumentLinesModel ticket = makeLine(DocumentLineType.Ticket, 5.50);
+            ticket.DocumentRef = new DocumentsModel { ID = 11 };
+            DocumentsModel document = makeDocument(17.70, makeLine(DocumentLineType.Prodotto, 12.20), ticket);
             document.Customer.Country = "0vat_de";
 
             FatturaOrdinaria invoice = Aruba.CreateInvoice(config(), document);
 
             Assert.Equal(("DE", "DE"), (invoice.FatturaElettronicaHeader.CessionarioCommittente.Sede.Nazione, invoice.FatturaElettronicaHeader.CessionarioCommittente.DatiAnagrafici.IdFiscaleIVA.IdPaese));
-            DettaglioLinee line = Assert.Single(bodyOf(invoice).DatiBeniServizi.DettaglioLinee);
-            Assert.Equal(("N3.2", 0m, 12.20m), (line.Natura, line.AliquotaIVA, line.PrezzoTotale));
+            Assert.Equal(new[] { ("N3.2", 0m, 12.20m), ("N3.2", 0m, 5.50m) }, bodyOf(invoice).DatiBeniServizi.DettaglioLinee.Select(l => (l.Natura, l.AliquotaIVA, l.PrezzoTotale)));
             DatiRiepilogo summary = Assert.Single(bodyOf(invoice).DatiBeniServizi.DatiRiepilogo);
-            Assert.Equal(("N3.2", 0m, 12.20m, 0m), (summary.Natura, summary.AliquotaIVA, summary.ImponibileImporto, summary.Imposta));
+            Assert.Equal(("N3.2", 0m, 17.70m, 0m), (summary.Natura, summary.AliquotaIVA, summary.ImponibileImporto, summary.Imposta));
         }
 
         [Theory]

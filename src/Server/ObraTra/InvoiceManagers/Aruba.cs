@@ -100,6 +100,7 @@ namespace Server.ObraTra.InvoiceManagers
                 string postData = $"username={WebUtility.UrlEncode(_username)}&password={WebUtility.UrlEncode(_password)}&grant_type=password";
                 byte[] postBytes = Encoding.UTF8.GetBytes(postData);
                 requestStream.Write(postBytes, 0, postBytes.Length);
+                requestStream.Close();
 
                 // HttpWebRequest.GetResponse throws WebException for error statuses, which ends in
                 // the catch. The else branch therefore sees only non-200 success codes.
@@ -152,9 +153,10 @@ namespace Server.ObraTra.InvoiceManagers
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
                 Stream requestStream = httpWebRequest.GetRequestStream();
 
-                string postData = $"grant_type=refresh_token&refresh_token={AuthToken.RefreshToken}";
+                string postData = $"grant_type=refresh_token&refresh_token={WebUtility.UrlEncode(AuthToken.RefreshToken)}";
                 byte[] postBytes = Encoding.UTF8.GetBytes(postData);
                 requestStream.Write(postBytes, 0, postBytes.Length);
+                requestStream.Close();
 
                 HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
                 using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
@@ -248,6 +250,7 @@ namespace Server.ObraTra.InvoiceManagers
 
                 dynamic postBytes = Encoding.UTF8.GetBytes(credentials.ToString());
                 requestStream.Write(postBytes, 0, postBytes.Length);
+                requestStream.Close();
 
                 HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
                 using (StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream()))
@@ -451,8 +454,8 @@ namespace Server.ObraTra.InvoiceManagers
                 if (extraIT)
                 {
                     // Export customers: the gross amount becomes the net amount and the VAT rate
-                    // is zeroed, so every line falls under key 0. This changes the caller's line
-                    // objects in place.
+                    // is zeroed, so every line falls under key 0; the source lines of tickets below
+                    // get the same. This changes the caller's line objects in place.
                     docLine.TotalLineNoVat = docLine.TotalLineVat;
                     docLine.VatValue = 0;
                 }
@@ -469,6 +472,12 @@ namespace Server.ObraTra.InvoiceManagers
 
                     foreach (var sourceDocLine in sourceDocument.DocLinesModel)
                     {
+                        if (extraIT)
+                        {
+                            sourceDocLine.TotalLineNoVat = sourceDocLine.TotalLineVat;
+                            sourceDocLine.VatValue = 0;
+                        }
+
                         // Lines of the referenced source document continue the shared numbering.
                         // RiferimentoNumeroLinea records exactly the numbers those lines received.
                         dettaglioLinea = createLineInvoice(lineCounter, sourceDocLine, vatSummary, totalVatSummary, serverConfig.FattElettRefTicketInLine, extraIT);
@@ -527,10 +536,9 @@ namespace Server.ObraTra.InvoiceManagers
                 // Imposta is gross minus net for the rate. In the example, 12.20 - 10.00 = 2.20,
                 // reported at AliquotaIVA 22.00.
                 decimal totalVat = totalVatSummary[kvp.Key];
-                // Rounding to 3 places and then to 2 can differ from rounding once: 10.0051
-                // becomes 10.005 and then 10.00 under the default to-even rounding of decimal,
-                // while a single round to 2 gives 10.01.
-                decimal total = System.Math.Round(kvp.Value, 3);
+                // The net amount is rounded once, to 2 places: rounding to 3 first would turn
+                // 10.0051 into 10.005 and then 10.00 under decimal's to-even rounding.
+                decimal total = System.Math.Round(kvp.Value, 2);
 
                 DatiRiepilogo totalVat22 = new DatiRiepilogo()
                 {
