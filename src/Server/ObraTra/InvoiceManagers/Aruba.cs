@@ -15,7 +15,6 @@ using FatturaElettronica.Ordinaria.FatturaElettronicaBody.DatiPagamento;
 using FatturaElettronica.Ordinaria.FatturaElettronicaHeader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Server.ObraTra;
 using StandardHelper.Models.InvoiceManager.Aruba;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using System.Data.Entity;
-
 namespace Server.ObraTra.InvoiceManagers
 {
     public class FattureInCloud : IInvoiceManager
