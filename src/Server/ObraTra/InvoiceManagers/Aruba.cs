@@ -247,7 +247,7 @@ namespace Server.ObraTra.InvoiceManagers
                 credentials.senderPIVA = "";
                 credentials.skipExtraSchema = false;
 
-                dynamic postBytes = Encoding.UTF8.GetBytes(credentials.ToString());
+                byte[] postBytes = Encoding.UTF8.GetBytes(credentials.ToString());
                 requestStream.Write(postBytes, 0, postBytes.Length);
                 requestStream.Close();
 
@@ -274,8 +274,7 @@ namespace Server.ObraTra.InvoiceManagers
         /// <returns>An instance of Fattura Ordinaria.</returns>
         public static FatturaOrdinaria CreateInvoice(Instance instance = FatturaElettronica.Defaults.Instance.Privati)
         {
-            var invoice = FatturaOrdinaria.CreateInstance(instance);
-            return invoice;
+            return FatturaOrdinaria.CreateInstance(instance);
         }
 
         /// <summary>
@@ -542,7 +541,7 @@ namespace Server.ObraTra.InvoiceManagers
                 DatiRiepilogo totalVat22 = new DatiRiepilogo()
                 {
                     AliquotaIVA = System.Math.Round(kvp.Key * 100, 2),
-                    ImponibileImporto = System.Math.Round(total, 2),
+                    ImponibileImporto = total,
                     Imposta = System.Math.Round(totalVat - total, 2),
                     Natura = kvp.Key == 0 ? "N2.2" : null,
                     RiferimentoNormativo = kvp.Key == 0 ? "Non soggette - altri casi" : null
@@ -567,7 +566,7 @@ namespace Server.ObraTra.InvoiceManagers
             // 0.02. When they match, the summed amount is kept.
             if (System.Math.Abs(System.Math.Round((decimal)documentsModel.Total, 2)) != System.Math.Abs(System.Math.Round(totalVatSums, 2)))
             {
-                roundingLine = (double)System.Math.Round((double)(System.Math.Abs(documentsModel.Total) - (double)System.Math.Abs(totalVatSums)), 2);
+                roundingLine = System.Math.Round(System.Math.Abs(documentsModel.Total) - (double)System.Math.Abs(totalVatSums), 2);
             }
 
             // A positive amount becomes a surcharge (MG) and a negative one a discount (SC). The
@@ -794,7 +793,7 @@ namespace Server.ObraTra.InvoiceManagers
                     {
                         // Info must split on '|' into at least 4 parts. The first '-' piece of
                         // part 3 must parse as a positive integer, or nothing is added.
-                        var info = docLine.Info?.Split('|').ToArray();
+                        var info = docLine.Info.Split('|');
 
                         /*
                          0 => ~TypeSize~
