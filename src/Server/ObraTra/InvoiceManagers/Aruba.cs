@@ -78,7 +78,7 @@ namespace Server.ObraTra.InvoiceManagers
         /// Authenticates with Aruba Business services.
         /// </summary>
         /// <param name="username">Username.</param>
-        /// <param name="password">Passowrd.</param>
+        /// <param name="password">Password.</param>
         /// <returns>True if the authentication is successfully done. False otherwise.</returns>
         public bool Authenticate(string username, string password)
         {
@@ -239,15 +239,15 @@ namespace Server.ObraTra.InvoiceManagers
                 httpWebRequest.Headers.Add("Authorization", "Bearer " + AuthToken.AccessToken);
                 Stream requestStream = httpWebRequest.GetRequestStream();
 
-                dynamic credentials = new JObject();
+                dynamic uploadRequest = new JObject();
                 // The XML travels base64-encoded inside the JSON body.
-                credentials.dataFile = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlContent));
-                credentials.credential = "";
-                credentials.domain = "";
-                credentials.senderPIVA = "";
-                credentials.skipExtraSchema = false;
+                uploadRequest.dataFile = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlContent));
+                uploadRequest.credential = "";
+                uploadRequest.domain = "";
+                uploadRequest.senderPIVA = "";
+                uploadRequest.skipExtraSchema = false;
 
-                byte[] postBytes = Encoding.UTF8.GetBytes(credentials.ToString());
+                byte[] postBytes = Encoding.UTF8.GetBytes(uploadRequest.ToString());
                 requestStream.Write(postBytes, 0, postBytes.Length);
                 requestStream.Close();
 
@@ -538,7 +538,7 @@ namespace Server.ObraTra.InvoiceManagers
                 // 10.0051 into 10.005 and then 10.00 under decimal's to-even rounding.
                 decimal total = System.Math.Round(kvp.Value, 2);
 
-                DatiRiepilogo totalVat22 = new DatiRiepilogo()
+                DatiRiepilogo rateSummary = new DatiRiepilogo()
                 {
                     AliquotaIVA = System.Math.Round(kvp.Key * 100, 2),
                     ImponibileImporto = total,
@@ -549,10 +549,10 @@ namespace Server.ObraTra.InvoiceManagers
                 // For export documents N3.2 replaces the N2.2 given to the zero-rate summary.
                 if (extraIT)
                 {
-                    totalVat22.Natura = "N3.2";
+                    rateSummary.Natura = "N3.2";
                 }
 
-                datiRiepilogo.Add(totalVat22);
+                datiRiepilogo.Add(rateSummary);
             }
             fatturaElettronicaBody.DatiBeniServizi.DatiRiepilogo = datiRiepilogo;
 
@@ -664,10 +664,10 @@ namespace Server.ObraTra.InvoiceManagers
         {
             try
             {
-                int? PaymentType = null;
+                int? paymentType = null;
                 using (var dbContext = new DatabaseEntities(true, 600))
                 {
-                    PaymentType = dbContext.PaymentTypes
+                    paymentType = dbContext.PaymentTypes
                         .AsNoTracking()
                         .Where(w => w.ID == documentsModel.PaymentTypeId)
                         .Select(s => s.PaymentMethods1.FattElettPaymentType)
@@ -675,7 +675,7 @@ namespace Server.ObraTra.InvoiceManagers
                 }
 
                 // A null lookup result becomes the enum's zero value. Any exception gives None.
-                return PaymentType.ToEnumOrNull<FattElettPaymentType>().GetValueOrDefault();
+                return paymentType.ToEnumOrNull<FattElettPaymentType>().GetValueOrDefault();
             }
             catch (Exception ex)
             {
